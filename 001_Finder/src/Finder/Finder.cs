@@ -29,11 +29,15 @@ namespace Finder
         }
 
         /// <summary>
-        /// Returns a copy, so callers can iterate it while receive threads keep adding to the list.
+        /// Returns a copy, taken under the lock, so callers can iterate it while receive threads keep
+        /// adding to the list.
         /// </summary>
         public List<NasInfo> getNasInfoList()
         {
-            return new List<NasInfo>(nasInfoList);
+            lock (thisLock)
+            {
+                return new List<NasInfo>(nasInfoList);
+            }
         }
 
         public void start()
@@ -56,11 +60,15 @@ namespace Finder
         public void stop()
         {
             // stop only clears state and lowers the flag. Each thread closes its own socket on its
-            // next loop pass.
+            // next loop pass. The list is cleared and the flag lowered under the lock, so no reply
+            // still being parsed is added after stop.
             acceptIPList.Clear();
             denyIPList.Clear();
-            nasInfoList.Clear();
-            active = false;
+            lock (thisLock)
+            {
+                nasInfoList.Clear();
+                active = false;
+            }
         }
 
         private void Broadcast(object o)
@@ -131,9 +139,14 @@ namespace Finder
                 var splits = endPoint.ToString().Split(':');
                 nasInfo.IP = splits[0];
                 // Every per-interface thread writes to the shared list. The duplicate check and
-                // the add happen under one lock so the same address is never added twice.
+                // the add happen under one lock so the same address is never added twice, and
+                // nothing is added once stop has lowered the flag.
                 lock (thisLock)
                 {
+                    if (active == false)
+                    {
+                        return false;
+                    }
                     for (int j = 0; j < nasInfoList.Count; ++j)
                     {
                         if (nasInfoList[j].IP == nasInfo.IP)

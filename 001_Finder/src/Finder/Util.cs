@@ -42,9 +42,8 @@ namespace Finder
                         continue;
                     }
 
-                    // Link-local 169.254.x.x addresses are skipped. IndexOf also matches this text
-                    // anywhere in the address.
-                    if (ip.Address.ToString().IndexOf("169.254") != -1)
+                    // Link-local 169.254.x.x addresses are skipped.
+                    if (ip.Address.ToString().StartsWith("169.254."))
                     {
                         continue;
                     }
