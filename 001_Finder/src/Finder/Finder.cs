@@ -109,11 +109,11 @@ namespace Finder
             }
         }
 
-        private bool RecvTSMessage(ref Socket sock, ref IPEndPoint iep1, ref Socket responseSock, ref IPEndPoint responeseiep1)
+        private bool RecvTSMessage(ref Socket sock, ref IPEndPoint iep1, ref Socket responseSock, ref IPEndPoint responseIep1)
         {
             byte[] recvBuf = new byte[2048];
-            byte[] temp = { 0, 0, 0, 0, 0, 0 };
-            EndPoint endPoint = (EndPoint)iep1;
+            byte[] emptyMAC = { 0, 0, 0, 0, 0, 0 };
+            EndPoint endPoint = iep1;
             NasInfo nasInfo = new NasInfo();
             try
             {
@@ -123,7 +123,7 @@ namespace Finder
                 Buffer.BlockCopy(recvBuf, 0, MAC, 0, 6);
                 // A reply whose first six bytes are all zero carries no MAC, and is dropped before
                 // anything else is read.
-                if (MAC.SequenceEqual(temp))
+                if (MAC.SequenceEqual(emptyMAC))
                 {
                     return false;
                 }
@@ -156,21 +156,21 @@ namespace Finder
                     }
 
                     List<string> subNet = new List<string>();
-                    int number = 0;
+                    int tag = 0;
                     int len = 0;
                     int idx = 0;
                     int readCnt = 0;
                     byte storageVersion = 0x01;
                     bool end = false;
 
-                    number = recvBuf[16];
+                    tag = recvBuf[16];
                     idx = 16;
                     // Each reply carries a TLV list starting at byte 16: a tag byte, a length
                     // byte, then that many value bytes. Parsing stops after 13 counted fields, or
                     // when an unknown tag runs past the received length.
                     while (readCnt < 13 && !end)
                     {
-                        switch (number)
+                        switch (tag)
                         {
                             case 0x1:
                                 {
@@ -181,7 +181,7 @@ namespace Finder
                                     idx = idx + len;
 
                                     readCnt += 1;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
 
@@ -208,7 +208,7 @@ namespace Finder
                                     idx = idx + len;
 
                                     readCnt += 1;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
 
@@ -224,7 +224,7 @@ namespace Finder
                                     idx = idx + len;
 
                                     readCnt += 1;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
 
@@ -240,7 +240,7 @@ namespace Finder
                                     idx = idx + len;
 
                                     readCnt += 1;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
 
@@ -256,7 +256,7 @@ namespace Finder
                                     idx = idx + len;
 
                                     readCnt += 1;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
                             case 0xCA:
@@ -269,48 +269,37 @@ namespace Finder
                                     // then a 4-byte integer at offset 5. Only the listed sub-keys
                                     // count toward the 13-field limit. The cursor moves by the
                                     // declared length in every case.
-                                    int pipe = 0;
-                                    byte[] temp2 = new byte[4];
-                                    Buffer.BlockCopy(recvBuf, idx, temp2, 0, 4);
-                                    pipe = BitConverter.ToInt32(temp2, 0);
-                                    if (pipe == 0x234)
+                                    int subKey = BitConverter.ToInt32(recvBuf, idx);
+                                    if (subKey == 0x234)
                                     {
                                         // For the storage version, only the single byte at offset
                                         // 5 is taken.
                                         storageVersion = recvBuf[idx + 4 + 1];
                                         readCnt += 1;
                                     }
-                                    else if (pipe == 0x27a)
+                                    else if (subKey == 0x27a)
                                     {
-                                        byte[] temp3 = new byte[4];
-                                        Buffer.BlockCopy(recvBuf, idx + 4 + 1, temp3, 0, 4);
-                                        nasInfo.subtype = BitConverter.ToInt32(temp3, 0);
+                                        nasInfo.subtype = BitConverter.ToInt32(recvBuf, idx + 4 + 1);
                                         readCnt += 1;
                                     }
-                                    else if (pipe == 0x103)
+                                    else if (subKey == 0x103)
                                     {
-                                        byte[] temp3 = new byte[4];
-                                        Buffer.BlockCopy(recvBuf, idx + 4 + 1, temp3, 0, 4);
-                                        nasInfo.enableHTTPS = Convert.ToBoolean(BitConverter.ToInt32(temp3, 0));
+                                        nasInfo.enableHTTPS = Convert.ToBoolean(BitConverter.ToInt32(recvBuf, idx + 4 + 1));
                                         readCnt += 1;
                                     }
-                                    else if (pipe == 0x107)
+                                    else if (subKey == 0x107)
                                     {
-                                        byte[] temp3 = new byte[4];
-                                        Buffer.BlockCopy(recvBuf, idx + 4 + 1, temp3, 0, 4);
-                                        nasInfo.secureAdminPort = BitConverter.ToInt32(temp3, 0);
+                                        nasInfo.secureAdminPort = BitConverter.ToInt32(recvBuf, idx + 4 + 1);
                                         readCnt += 1;
                                     }
-                                    else if (pipe == 0x26D)
+                                    else if (subKey == 0x26D)
                                     {
-                                        byte[] temp3 = new byte[4];
-                                        Buffer.BlockCopy(recvBuf, idx + 4 + 1, temp3, 0, 4);
-                                        nasInfo.forceEnableHTTPS = Convert.ToBoolean(BitConverter.ToInt32(temp3, 0));
+                                        nasInfo.forceEnableHTTPS = Convert.ToBoolean(BitConverter.ToInt32(recvBuf, idx + 4 + 1));
                                         readCnt += 1;
                                     }
 
                                     idx = idx + len;
-                                    number = recvBuf[idx];
+                                    tag = recvBuf[idx];
                                 }
                                 break;
                             // Unknown tags are skipped by their length. Only this branch checks
@@ -328,7 +317,7 @@ namespace Finder
                                     }
                                     else
                                     {
-                                        number = recvBuf[idx];
+                                        tag = recvBuf[idx];
                                     }
                                 }
                                 break;
