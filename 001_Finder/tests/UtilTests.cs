@@ -23,9 +23,9 @@ namespace Finder.Tests
         }
 
         [Fact]
-        public void PraseHexToIPWritesFourBytesAsDottedDecimal()
+        public void ParseHexToIPWritesFourBytesAsDottedDecimal()
         {
-            Assert.Equal("10.97.0.255", Util.PraseHexToIP(new byte[] { 10, 97, 0, 255 }));
+            Assert.Equal("10.97.0.255", Util.ParseHexToIP(new byte[] { 10, 97, 0, 255 }));
         }
     }
 }

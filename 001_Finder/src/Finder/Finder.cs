@@ -200,7 +200,7 @@ namespace Finder
                                     // secondary list.
                                     byte[] szIP = new byte[len];
                                     Buffer.BlockCopy(recvBuf, idx, szIP, 0, len);
-                                    string subIP = Util.PraseHexToIP(szIP);
+                                    string subIP = Util.ParseHexToIP(szIP);
                                     if (subIP != "0.0.0.0" && subIP != nasInfo.IP)
                                     {
                                         subNet.Add(subIP);

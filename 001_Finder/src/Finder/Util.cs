@@ -31,7 +31,6 @@ namespace Finder
                         continue;
                     }
 
-                    isValidIP = true;
                     isValidIP = Util.IsValidIP(ip.Address.ToString());
                     if (isValidIP == false)
                     {
@@ -52,10 +51,10 @@ namespace Finder
                     // address goes to the deny list. Both sockets are closed before the next
                     // address is tried.
                     Socket telnetSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(ip.Address.ToString()), 8097);
+                    IPEndPoint endPoint = new IPEndPoint(ip.Address, 8097);
 
                     Socket httpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    IPEndPoint endPoint2 = new IPEndPoint(IPAddress.Parse(ip.Address.ToString()), 9500);
+                    IPEndPoint endPoint2 = new IPEndPoint(ip.Address, 9500);
                     try
                     {
                         telnetSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -83,18 +82,17 @@ namespace Finder
             return Regex.IsMatch(strIP, sPattern);
         }
 
-        public static string PraseHexToIP(byte[] hexIP)
+        public static string ParseHexToIP(byte[] hexIP)
         {
-            string str1 = BitConverter.ToString(hexIP);
-            string[] NetArray = str1.Split('-');
-            List<int> Decods = new List<int>();
-            foreach (string str in NetArray)
+            string hexString = BitConverter.ToString(hexIP);
+            string[] hexBytes = hexString.Split('-');
+            List<int> octets = new List<int>();
+            foreach (string str in hexBytes)
             {
-                int n = System.Convert.ToInt32(str, 16);
-                Decods.Add(n);
+                octets.Add(System.Convert.ToInt32(str, 16));
             }
             // Only the first four bytes are used, so an input shorter than four bytes throws.
-            return string.Format("{0}.{1}.{2}.{3}", Decods[0], Decods[1], Decods[2], Decods[3]);
+            return string.Format("{0}.{1}.{2}.{3}", octets[0], octets[1], octets[2], octets[3]);
         }
 
 
