@@ -15,11 +15,11 @@ namespace ConsoleApp1
 
         public static void ShowInterfaceSummary()
         {
-            NetworkInterface[] Interface = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
             List<Dictionary<string,string>> ret = new List<Dictionary<string, string>>();
             
-            foreach (NetworkInterface netInter in Interface)
+            foreach (NetworkInterface netInter in interfaces)
             {
                 // Must run before the WriteLine so non-ASCII adapter names print as UTF-8; if no
                 // adapters exist, it never runs.
